@@ -47,14 +47,14 @@ public sealed class ServicioDatos
 
         // Siempre debe existir un perfil de protocolo y otro de testimonio; si falta
         // alguno, se siembra uno nuevo.
-        if (!await db.PerfilesImpresion.AnyAsync(p => p.Tipo == TipoPerfil.Protocolo))
+        if (!await db.PerfilesImpresion.AnyAsync(p => p.Tipo == TipoHoja.Protocolo))
         {
             db.PerfilesImpresion.Add(new PerfilImpresion
             {
                 Nombre = "Protocolo CR (oficio 30 renglones)", Predeterminado = true
             });
         }
-        if (!await db.PerfilesImpresion.AnyAsync(p => p.Tipo == TipoPerfil.Testimonio))
+        if (!await db.PerfilesImpresion.AnyAsync(p => p.Tipo == TipoHoja.Testimonio))
         {
             // This queries the database, so a protocol profile added just above and not yet saved
             // is not seen. With no stored default, the testimony profile gets an empty printer
@@ -235,7 +235,7 @@ public sealed class ServicioDatos
         // Folios distintos (por libro) que ocupan las escrituras ya impresas, y la fecha
         // de la primera de ellas.
         var imp = await db.Escrituras.AsNoTracking()
-            .Where(e => (e.Estado == EstadoEscritura.Copiada || e.Estado == EstadoEscritura.Expedida)
+            .Where(e => (e.Estado == EstadoEscritura.Impresa || e.Estado == EstadoEscritura.Firmada)
                         && e.FolioInicio != null && e.FolioFin != null)
             .Select(e => new { e.LibroId, Inicio = e.FolioInicio!.Value, Fin = e.FolioFin!.Value, e.Fecha })
             .ToListAsync();
@@ -343,15 +343,15 @@ public sealed class ServicioDatos
                 .ThenByDescending(e => e.RenglonFin)
             .FirstOrDefaultAsync();
         if (ultima?.FolioFin is null || ultima.CaraFin is null || ultima.RenglonFin is null)
-            return new PosicionProtocolo(1, Cara.Anverso, 1);
+            return new PosicionProtocolo(1, Cara.Frente, 1);
         var folio = ultima.FolioFin!.Value;
         var cara = ultima.CaraFin!.Value;
         var renglon = ultima.RenglonFin!.Value + 1;
         if (renglon > renglonesPorCara)
         {
             renglon = 1;
-            if (cara == Cara.Anverso) cara = Cara.Reverso;
-            else { cara = Cara.Anverso; folio++; }
+            if (cara == Cara.Frente) cara = Cara.Vuelto;
+            else { cara = Cara.Frente; folio++; }
         }
         return new PosicionProtocolo(folio, cara, renglon);
     }

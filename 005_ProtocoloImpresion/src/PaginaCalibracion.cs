@@ -52,7 +52,7 @@ public static class PaginaCalibracion
             $"CALIBRACIÓN {cara.ToString().ToUpperInvariant()} · medidas en milímetros (10 mm = 1 cm) · superior {g.SuperiorMm:0.0} · " +
             $"izquierdo {g.IzquierdoMm:0.0} · derecho {g.DerechoMm:0.0} · renglón {hoja.AltoRenglonMm:0.00} · " +
             $"calibración X {g.CalibracionXMm:0.0} / Y {g.CalibracionYMm:0.0}",
-            hoja.PapelAnchoMm / 2, Math.Max(8, g.SuperiorMm - 19), AlineacionTexto.Centrado, fuentePeq));
+            hoja.PapelAnchoMm / 2, Math.Max(8, g.SuperiorMm - 19), AlineacionTexto.Centro, fuentePeq));
 
         AgregarCuadroYReglas(p, hoja, cara);
 
@@ -154,7 +154,7 @@ public static class PaginaCalibracion
             p.Figuras.Add(new FiguraLibre(TipoFigura.Linea, xBorde + mm, y - largo, xBorde + mm, y + largo, color, mm == 0 ? 0.3 : 0.15));
             // Only 10 and 15 are labelled, centred 4.4 mm below the ruler.
             if (Math.Abs(mm) >= 10 && mm % 5 == 0)
-                p.TextosLibres.Add(new TextoLibre($"{Math.Abs(mm)}", xBorde + mm, y + 4.4, AlineacionTexto.Centrado, f, color));
+                p.TextosLibres.Add(new TextoLibre($"{Math.Abs(mm)}", xBorde + mm, y + 4.4, AlineacionTexto.Centro, f, color));
         }
         // The unit label sits 1 mm beyond the ruler's +15 mm end.
         p.TextosLibres.Add(new TextoLibre("mm", xBorde + 16, y + 0.9, AlineacionTexto.Izquierda, f, color));

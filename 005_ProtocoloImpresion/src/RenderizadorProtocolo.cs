@@ -11,7 +11,7 @@ namespace Protocolo.Impresion;
 /// <summary>Opciones de renderizado.</summary>
 public sealed class OpcionesRender
 {
-    public EstiloRelleno Relleno { get; init; } = EstiloRelleno.Clasico;
+    public EstiloRelleno Relleno { get; init; } = EstiloRelleno.Guiones;
     public bool MostrarGuias { get; init; }
     public bool AplicarCalibracion { get; init; }
     public Vector CompensacionDip { get; init; } = new(0, 0);
@@ -134,7 +134,7 @@ public sealed class RenderizadorProtocolo
             // Filler is drawn only when more than one space's width remains.
             if (limite - fin > espacio)
             {
-                if (relleno == EstiloRelleno.Subrayado)
+                if (relleno == EstiloRelleno.Linea)
                 {
                     var pen = new Pen(Tinta, 0.75);
                     pen.Freeze();
@@ -169,7 +169,7 @@ public sealed class RenderizadorProtocolo
         // XMm is the left edge, the center or the right edge, depending on the alignment.
         double o = t.Alineacion switch
         {
-            AlineacionTexto.Centrado => x - ft.WidthIncludingTrailingWhitespace / 2,
+            AlineacionTexto.Centro => x - ft.WidthIncludingTrailingWhitespace / 2,
             AlineacionTexto.Derecha => x - ft.WidthIncludingTrailingWhitespace,
             _ => x
         };
@@ -225,7 +225,7 @@ public sealed class RenderizadorProtocolo
         double abajo = Unidades.MmADip(hoja.RayaRenglonMm(pagina.Cara, hoja.RenglonesPorCara));
         dc.DrawRectangle(null, pen, new Rect(new Point(izq, arriba), new Point(der, abajo)));
 
-        if (pagina.Cara == Cara.Protocolo)
+        if (pagina.Cara == Cara.Frente)
         {
             var etiqueta = MedidorTextoWpf.Crear("PROTOCOLO",
                 new FuenteSpec("Times New Roman", 12), GuiaTexto);

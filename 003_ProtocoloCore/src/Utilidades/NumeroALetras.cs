@@ -2,12 +2,6 @@ using System.Globalization;
 
 namespace Protocolo.Core.Utilidades;
 
-public enum Genero
-{
-    Masculino,
-    Femenino,
-}
-
 /// <summary>
 /// Conversión de números y montos a letras con redacción notarial costarricense.
 /// Soporta el apócope masculino de los números compuestos (veintiún, treinta y
