@@ -746,13 +746,13 @@ public static class AuditoriaTecnica
             var hoy = RevisionEstructura.Quincena(DateTime.Today);
             // Compares dates only, so a deed signed at any hour on the last day still belongs to
             // the period.
-            var enQuincena = delTomo.Where(e => e.Fecha.Date >= hoy.Ini && e.Fecha.Date <= hoy.Fin).ToList();
+            var enQuincena = delTomo.Where(e => e.Fecha.Date >= hoy.Inicio && e.Fecha.Date <= hoy.Fin).ToList();
             it.Add(new ItemAuditoria("Estructura del protocolo", "Índice de la quincena actual",
                 $"{RevisionEstructura.NombreQuincena(DateTime.Today)}: {enQuincena.Count} escritura(s), {enQuincena.Count(e => e.IndiceRemitido)} remitida(s)"));
             // Only periods that ended before the current one are pending. The current period is
             // still open and is not counted.
-            var pendientesIndice = delTomo.Where(e => !e.IndiceRemitido && e.Fecha.Date < hoy.Ini)
-                .GroupBy(e => RevisionEstructura.Quincena(e.Fecha).Ini).OrderBy(g => g.Key).ToList();
+            var pendientesIndice = delTomo.Where(e => !e.IndiceRemitido && e.Fecha.Date < hoy.Inicio)
+                .GroupBy(e => RevisionEstructura.Quincena(e.Fecha).Inicio).OrderBy(g => g.Key).ToList();
             it.Add(new ItemAuditoria("Estructura del protocolo", "Índices pendientes de quincenas anteriores",
                 pendientesIndice.Count == 0 ? "Ninguno" : string.Join("; ", pendientesIndice.Take(8).Select(g => $"{RevisionEstructura.NombreQuincena(g.Key)}: {g.Count()} escritura(s)"))
                     + (pendientesIndice.Count > 8 ? $"; y {pendientesIndice.Count - 8} quincena(s) más" : ""),

@@ -1,10 +1,6 @@
 using System.Net.Http;
 using System.Windows;
-using Protocolo.App.Clausulas;
 using Protocolo.App.Vistas;
-using Protocolo.Core.Firmas;
-using Protocolo.Core.Impresoras;
-using Protocolo.Core.Protocolos;
 using Protocolo.Core.Utilidades;
 using System.Text.Json;
 using System.Printing;

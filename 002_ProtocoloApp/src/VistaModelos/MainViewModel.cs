@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Protocolo.App.Infraestructura;
-using Protocolo.App.Infraestructura.Servicios;
+using static Protocolo.App.Infraestructura.Servicios;
 using Protocolo.Core.Dominio;
 using Protocolo.Core.Motor;
 using Protocolo.Core.Utilidades;
@@ -137,7 +137,7 @@ namespace Protocolo.App.VistaModelos
             get => _inicio;
             set { if (Set(ref _inicio, value)) ProgramarVistaPrevia(); }
         }
-        private PosicionProtocolo _inicio = new(1, Cara.Anverso, 1);
+        private PosicionProtocolo _inicio = new(1, Cara.Frente, 1);
 
         public bool TextoCorrido
         {
@@ -196,9 +196,9 @@ namespace Protocolo.App.VistaModelos
 
         public async Task CargarPerfilesAsync(Guid? activo = null)
         {
-            // If there is no continuous-paper profile, a default one is created in memory only.
-            var lista = (await Datos.PerfilesAsync()) // solo papel continuo
-                .Where(p => p.Tipo == TipoHoja.Continuo).ToList();
+            // If there is no protocol-paper profile, a default one is created in memory only.
+            var lista = (await Datos.PerfilesAsync()) // solo papel de protocolo
+                .Where(p => p.Tipo == TipoHoja.Protocolo).ToList();
             if (lista.Count == 0) lista.Add(new PerfilImpresion { Predeterminado = true });
             Perfiles.Clear();
             foreach (var p in lista) Perfiles.Add(p);
@@ -414,8 +414,8 @@ namespace Protocolo.App.VistaModelos
             Actual.FolioFin = Resultado.Fin.Folio;
             Actual.CaraFin = Resultado.Fin.Cara;
             Actual.RenglonFin = Resultado.Fin.Renglon;
-            // Only a draft moves to review; every other state is kept.
-            if (Actual.Estado == EstadoEscritura.Borrador) Actual.Estado = EstadoEscritura.EnRevision;
+            // Only a draft becomes processed; every other state is kept.
+            if (Actual.Estado == EstadoEscritura.Borrador) Actual.Estado = EstadoEscritura.Procesada;
             await GuardarAsync();
         }
 

@@ -133,7 +133,7 @@ public sealed class AuditoriaWindow : Window
                 Servicios.Licencias.Hoy);
 
             _actual = await AuditoriaTecnica.EscanearAsync(
-                perfilesImpresion: await _perfiles(),
+                perfiles: await _perfiles(),
                 textoLicencia: _textoLicencia, licenciaVigente: _licenciaVigente, pantalla: pantalla);
 
             // The previous month is loaded before this month's copy is saved, so the comparison

@@ -55,7 +55,7 @@ public partial class IndiceWindow : Window {
         rg.Rows.Add(Fila(true, "No.", "Fecha", "Instrumento", "Otorgantes", "Folios"));
         // The printed index leaves out cancelled deeds, while the grid and the CSV export include
         // every deed.
-        foreach (Escritura x in _escrituras.Where(x => x.Estado != Escritura.EstadoAsentada.Anulada))
+        foreach (Escritura x in _escrituras.Where(x => x.Estado != EstadoEscritura.NoPaso))
             rg.Rows.Add(Fila(false, x.Numero.ToString(), x.Fecha.ToString("dd-MMM-yy"), x.Acto, x.Otorgantes, x.FoliosTexto));
         tabla.RowGroups.Add(rg);
         doc.Blocks.Add(tabla);

@@ -938,8 +938,8 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog(this) != true) return;
         try
         {
-            // The PDF is written off the UI thread with the pages already laid out.
-            await Task.Run(() => PdfGeneral.Guardar(paginas, _vm.Perfil, _vm.Fuente, $"Escritura {esc.Numero}", dlg.FileName));
+            // The PDF is drawn with WPF visuals, so it is written on the UI thread.
+            new Protocolo.Impresion.ExportadorPdf().Exportar(paginas, _vm.Perfil, _vm.Fuente, dlg.FileName, $"Escritura {esc.Numero}");
             _vm.Estado = "Escritura guardada en PDF: " + Path.GetFileName(dlg.FileName);
             if (Confirmar("¿Desea abrir el archivo?", "Impresión PDF")) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
         }

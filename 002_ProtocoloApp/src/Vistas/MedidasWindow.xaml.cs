@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Protocolo.App.Infraestructura.Servicios;
+using static Protocolo.App.Infraestructura.Servicios;
 using Protocolo.Core.Dominio;
 using Protocolo.Core.Motor;
 using Protocolo.Impresion;
