@@ -71,6 +71,7 @@ public static class Busqueda
         foreach (var c in texto)
         {
             if (c < 128) { sb.Append(char.ToLowerInvariant(c)); continue; }
+            if (char.IsSurrogate(c)) { sb.Append(c); continue; }
             var p = c.ToString().Normalize(NormalizationForm.FormD)
                 .FirstOrDefault(x => CharUnicodeInfo.GetUnicodeCategory(x) != UnicodeCategory.NonSpacingMark);
             sb.Append(char.ToLowerInvariant(p == default ? c : p));

@@ -66,7 +66,7 @@ public static class NumeroALetras
             + (enteros == 1 ? monedaSingular : monedaPlural);
         if (centimos > 0)
             texto += " con " + (fraccionEnLetras
-                ? Convertir(centimos, Genero.Masculino)
+                ? Convertir(centimos, Genero.Masculino, true)
                 : centimos.ToString("00", CultureInfo.InvariantCulture) + "/100")
                   + " " + fraccion;
         return texto;
