@@ -161,8 +161,8 @@ public static class ComandosRestauracion
         L($"Set-Culture -CultureInfo '{Q(CultureInfo.CurrentCulture.Name)}'");
         L();
         L("# ==== 7. REQUISITOS: .NET Y LETRAS ====");
-        L("# Nuevo Protocolo usa .NET 9 de escritorio. Si al abrir pide instalar .NET:");
-        L("winget install --id Microsoft.DotNet.DesktopRuntime.9 -e");
+        L("# Nuevo Protocolo usa .NET 10 de escritorio. Si al abrir pide instalar .NET:");
+        L("winget install --id Microsoft.DotNet.DesktopRuntime.10 -e");
         var fuentes = perfiles.Select(p => p.FuenteNombre).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         L("# Letras usadas por los perfiles: " + string.Join(", ", fuentes) + ". Comprobar que estén instaladas:");
         foreach (var f in fuentes)

@@ -126,7 +126,7 @@ public static class ServicioBackup
         {
             progreso.Report("Copiando la base de datos…");
             Directory.CreateDirectory(CarpetaBackups);
-            zip = Path.Combine(CarpetaBackups, $"Backup {fecha:yyyy-MM-dd HH.mm.ss}.zip");
+            zip = Path.Combine(CarpetaBackups, $"Backup {fecha:yyyy-MM-dd HH.mm.ss.fff}.zip");
             var temporal = Path.Combine(Path.GetTempPath(), $"np-{Guid.NewGuid():N}.db");
             try
             {
