@@ -117,7 +117,16 @@ public static class ServicioBackup
     /// Crea el backup en segundo plano. No lanza nunca: un fallo vuelve como registro sin éxito.
     /// Any type other than "Manual" counts as the automatic backup of its scheduled moment.
     /// </summary>
-    public static Task<RegistroBackup> CrearAsync(string tipo, IProgress<string> progreso) => Task.Run(async () =>
+    public static Task<RegistroBackup> CrearAsync(string tipo, IProgress<string> progreso)
+    {
+        // System.Printing needs the caller's (UI, STA) thread, so the default printer is read
+        // here; without the Windows print system there is none.
+        var predeterminada = "";
+        try { predeterminada = ServicioImpresion.ImpresoraPredeterminada() ?? ""; } catch { }
+        return Task.Run(() => Crear(tipo, progreso, predeterminada));
+    }
+
+    private static async Task<RegistroBackup> Crear(string tipo, IProgress<string> progreso, string predeterminada)
     {
         var fecha = DateTime.Now;
         var zip = "";
@@ -143,9 +152,6 @@ public static class ServicioBackup
             try
             {
                 var perfiles = await Datos.PerfilesAsync();
-                // Without the Windows print system (System.Printing) there is no default printer.
-                var predeterminada = "";
-                try { predeterminada = ServicioImpresion.ImpresoraPredeterminada() ?? ""; } catch { }
                 var raiz = Raiz;
                 DriverImpresora.Respaldar(perfiles.Select(p => string.IsNullOrWhiteSpace(p.Impresora) ? predeterminada : p.Impresora),
                     Path.Combine(raiz, "Driver"));
@@ -177,7 +183,7 @@ public static class ServicioBackup
         Anotar(r);
         progreso.Report(r.Exito ? "Backup creado." : "No se pudo crear el backup.");
         return r;
-    });
+    }
 
     /// <summary>
     /// Reemplaza la base de datos (y el registro de la instalación) por los del backup. Queda en
