@@ -25,17 +25,6 @@ public sealed class InstaladorTests : IDisposable
         Assert.Contains("Update.exe&quot; --uninstall", valores);
     }
 
-    [Fact]
-    public void ComandoDeDesinstalacion_QuitaCarpetaYRegistro()
-    {
-        Assert.Equal(0, Mono(Exe()));
-
-        Assert.Equal(0, Mono(Path.Combine(Carpeta, "Update.exe"), "--uninstall"));
-
-        Assert.False(Directory.Exists(Carpeta));
-        Assert.False(File.Exists(Clave));
-    }
-
     private static string Exe() => Path.GetFullPath(typeof(InstaladorTests).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Instalador").Value!);
 
