@@ -16,7 +16,15 @@ public static class Documentos
         if (!EsWord(ruta)) return File.ReadAllText(ruta);
         using var doc = WordprocessingDocument.Open(ruta, false);
         var cuerpo = doc.MainDocumentPart?.Document?.Body;
-        return cuerpo == null ? "" : string.Join(Environment.NewLine, cuerpo.Elements<Paragraph>().Select(p => p.InnerText));
+        // Only the visible text: no deleted tracked changes or field codes; tables included.
+        return cuerpo == null ? "" : string.Join(Environment.NewLine, cuerpo.Descendants<Paragraph>().Select(p =>
+            string.Concat(p.Descendants().Select(x => x switch
+            {
+                Text t => t.Text,
+                TabChar => "\t",
+                Break => Environment.NewLine,
+                _ => ""
+            }))));
     }
 
     /// <summary>.docx como documento de Word; cualquier otra extensión como texto.</summary>

@@ -288,6 +288,7 @@ public sealed class PdfSimple
             {
                 '—' => '\x97', '–' => '\x96', '“' => '\x93', '”' => '\x94', '‘' => '\x91', '’' => '\x92',
                 '…' => '\x85', '•' => '\x95', '€' => '\x80', '×' => '×', '↔' => '-', '↕' => '|',
+                '›' => '\x9B', '→' => '\x9B', '−' => '-',
                 _ => ch is <= '\u00ff' and not ((>= '\u0080') and (<= '\u009f')) ? ch : '?'
             };
             // Parentheses and backslash delimit PDF literal strings and must be escaped.

@@ -231,7 +231,8 @@ namespace Protocolo.App.VistaModelos
             // the database stop filtering.
             await RefrescarFiltrosAsync();
             var activas = FiltrosEtiqueta.Where(f => f.Activa).Select(f => f.Nombre).ToList();
-            foreach (var e in await Datos.EscriturasAsync(LibroActual.Id))
+            // The open deed keeps its own object in the list, so reselecting it shows its edits.
+            foreach (var e in (await Datos.EscriturasAsync(LibroActual.Id)).Select(d => d.Id == Actual?.Id ? Actual : d))
             {
                 // La escritura debe llevar TODAS las etiquetas activas (intersección)
                 if (activas.Any(a => !EtiquetasUtil.Tiene(e.Etiquetas, a))) continue;

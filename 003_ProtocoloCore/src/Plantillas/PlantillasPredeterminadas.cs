@@ -15,9 +15,8 @@ public static class PlantillasPredeterminadas
         Nueva("Razón de vencimiento del tomo",
             "Razón: el tomo número {NumeroLibro} de mi protocolo vence el {FechaVencimiento}. {Lugar}, {Fecha}."),
         Nueva("Razón de testimonio expedido",
-            "Razón: expido testimonio de la escritura número {NumeroEscritura}, otorgada el {FechaOtorgamiento}, " +
-            "que corre del folio {FolioInicial} al folio {FolioFinal} del tomo {NumeroLibro} de mi protocolo, " +
-            "a solicitud de {Destinatario}. {Lugar}, {Fecha}."),
+            "Razón: expido testimonio de la escritura número {NumeroEscritura}, que corre del folio {FolioInicial} " +
+            "al folio {FolioFinal} del tomo {NumeroLibro} de mi protocolo, a solicitud de {Destinatario}. {Lugar}, {FechaOtorgamiento}."),
     ];
 
     private static Plantilla Nueva(string nombre, string contenido) =>
