@@ -523,7 +523,8 @@ public partial class MainWindow : Window
             {
                 _vm.Texto = texto;
             }
-            _vm.Estado = "Importado: " + Path.GetFileName(dlg.FileName);
+            // Without a book nothing was imported, and NuevaAsync's message stays.
+            if (_vm.Actual != null) _vm.Estado = "Importado: " + Path.GetFileName(dlg.FileName);
         }
         catch (Exception ex) { Avisar(ex.Message, MessageBoxImage.Warning); }
     }

@@ -76,7 +76,7 @@ public partial class MedidasWindow : Window
         Cargar(perfil);
 
         // Recalcular la hoja conforme cambian márgenes/renglones.
-        foreach (var tb in new[] { FSup, FIzq, FDer, VSup, VIzq, VDer, PAlto, Renglones, AltoRenglon })
+        foreach (var tb in new[] { FSup, FIzq, FDer, VSup, VIzq, VDer, PAncho, PAlto, Renglones, AltoRenglon })
             tb.TextChanged += (_, _) => Recalcular();
 
         // Si cambia el tamaño de papel (a mano o con el combo), intentar encender el tamaño conocido que coincida.

@@ -84,10 +84,10 @@ public partial class NumerosLetrasWindow : Window
     /// Un número escrito en palabras, con la parte decimal —si la hay— como número aparte.
     private static string NumeroSimple(decimal n, Genero g)
     {
-        // Truncation is toward zero, so -3.25 gives -3 with fraction 0.25. Values beyond the long
-        // range throw, and Calcular shows the message.
+        // Truncation is toward zero, so -3.25 gives -3 with fraction 0.25, and -0.5 keeps its sign
+        // by hand. Values beyond the long range throw, and Calcular shows the message.
         long entero = (long)Math.Truncate(n);
-        string letras = NumeroALetras.Convertir(entero, g, false);
+        string letras = (n < 0 && entero == 0 ? "menos " : "") + NumeroALetras.Convertir(entero, g, false);
         decimal fraccion = Math.Abs(n - entero);
         if (fraccion > 0)
         {
