@@ -27,11 +27,12 @@ public sealed class ProtocoloDbContext : DbContext
         {
             e.ToTable("Libros");
             e.HasIndex(x => x.Numero); // no único: varios notarios pueden coincidir
-            // Books outlive their notary: the relation nulls NotarioId rather than cascading.
+            // Books outlive their notary. A delete only flags the notary (MarcarAuditoria), so the
+            // relation leaves NotarioId as it is and a restored notary keeps its books.
             e.HasOne(x => x.Notario)
              .WithMany()
              .HasForeignKey(x => x.NotarioId)
-             .OnDelete(DeleteBehavior.SetNull);
+             .OnDelete(DeleteBehavior.ClientNoAction);
             e.HasQueryFilter(x => !x.Eliminado);
         });
 

@@ -114,6 +114,15 @@ public sealed class DatosTests : IDisposable
         await using var db = datos.Contexto();
         Assert.Equal(2, await db.Escrituras.IgnoreQueryFilters().CountAsync(e => e.Eliminado));
         Assert.True(await db.Libros.IgnoreQueryFilters().AnyAsync(l => l.Id == libro && l.Eliminado));
+
+        // A notary removed while its books are tracked keeps its link to them, so restoring it brings them back.
+        var notario = new Notario { Nombre = "Ana" };
+        await datos.GuardarAsync(notario);
+        await datos.GuardarAsync(new LibroProtocolo { Numero = 2, NotarioId = notario.Id });
+        await db.Libros.LoadAsync();
+        db.Notarios.Remove(await db.Notarios.SingleAsync());
+        await db.SaveChangesAsync();
+        Assert.Equal(notario.Id, (await datos.LibrosAsync()).Single().NotarioId);
     }
 
     [Fact]
