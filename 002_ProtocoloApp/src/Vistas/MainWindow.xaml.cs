@@ -1017,8 +1017,10 @@ public partial class MainWindow : Window
             .Where(x => x.p.Cara == Cara.Vuelto).Select(x => x.pagina).ToList();
         if (!Confirmar("Impresión a doble cara MANUAL:\nprimero se imprimen los FRENTES y luego los VUELTOS.\n\n¿Desea continuar?", "Imprimir doble cara")) return;
 
-        if (frentes.Count > 0)
-            await ImprimirAsync(paginas, frentes, $"Escritura {_vm.Actual!.Numero} — frentes", marcarImpresa: false);
+        // A failed or stopped fronts pass ends here, so no backs are sent and the deed is not
+        // marked printed.
+        if (frentes.Count > 0 &&
+            !await ImprimirAsync(paginas, frentes, $"Escritura {_vm.Actual!.Numero} — frentes", marcarImpresa: false)) return;
         if (vueltos.Count > 0)
         {
             // Prevention mode already asks before every sheet, so the flip notice would be
@@ -1029,14 +1031,15 @@ public partial class MainWindow : Window
         }
     }
 
-    private string NombreImpresora() =>
-        string.IsNullOrEmpty(_vm.Perfil.Impresora) ? "la impresora predeterminada" : _vm.Perfil.Impresora;
+    private string NombreImpresora(PerfilImpresion? perfil = null) =>
+        (perfil ?? _vm.Perfil).Impresora is { Length: > 0 } impresora ? impresora : "la impresora predeterminada";
 
     /// <summary>
     /// Envía las páginas seleccionadas (números de página). El modo de prevención
     /// recorre las hojas una por una con su confirmación previa.
     /// </summary>
-    private async Task ImprimirAsync(IReadOnlyList<PaginaProtocolo> paginas, IReadOnlyCollection<int>? seleccion,
+    /// <returns>true si salieron todas las hojas; false si se canceló o falló.</returns>
+    private async Task<bool> ImprimirAsync(IReadOnlyList<PaginaProtocolo> paginas, IReadOnlyCollection<int>? seleccion,
         string trabajo, bool marcarImpresa = true, bool hojaYaImpresa = false,
         PerfilImpresion? perfilUsar = null, FuenteSpec? fuenteUsar = null)
     {
@@ -1058,18 +1061,16 @@ public partial class MainWindow : Window
                     // k is the number of sheets already sent before this refusal.
                     _vm.Estado = k == 0 ? "Impresión cancelada."
                         : $"Impresión detenida: se imprimieron {k} de {indices.Count} hojas.";
-                    return;
+                    return false;
                 }
                 // In prevention mode each sheet goes out as its own one-page job after its own
                 // confirmation.
-                if (!EnviarAImpresora(paginas, [indices[k]], trabajo + " — " + pag.Titulo, perfil, fuenteUsar)) return;
+                if (!EnviarAImpresora(paginas, [indices[k]], trabajo + " — " + pag.Titulo, perfil, fuenteUsar)) return false;
                 await Task.Delay(400); // respiro entre hojas
             }
         }
-        else if (!EnviarAImpresora(paginas, indices, trabajo, perfil, fuenteUsar)) return;
-        // This text must keep starting with "Enviado" because Testimonio_Click reads it to decide
-        // whether the testimony was issued.
-        _vm.Estado = "Enviado a " + NombreImpresora() + ": " + trabajo;
+        else if (!EnviarAImpresora(paginas, indices, trabajo, perfil, fuenteUsar)) return false;
+        _vm.Estado = "Enviado a " + NombreImpresora(perfil) + ": " + trabajo;
         Funciones.AlertaImpresion(false);
         // The state only moves forward. A deed already at Impresa or a later state in the enum
         // keeps it.
@@ -1079,6 +1080,7 @@ public partial class MainWindow : Window
             await _vm.GuardarAsync();
             _vm.RefrescarActual();
         }
+        return true;
     }
 
     /// <returns>true si el dispositivo aceptó el trabajo; false si falló y el aviso ya quedó dado.</returns>
@@ -1132,15 +1134,12 @@ public partial class MainWindow : Window
         var dlg = new TestimonioWindow(this, esc, _vm.LibroActual, notario, perfiles, _vm.TextoCorrido);
         if (dlg.ShowDialog() != true || dlg.Perfil == null) return;
         if (!Confirmar($"Se imprimirá el {dlg.Ordinal.ToLowerInvariant()} testimonio de la escritura N.° {esc.Numero}: " +
-                       $"{dlg.Paginas.Count} cara(s) en papel de seguridad, en «{(string.IsNullOrEmpty(dlg.Perfil.Impresora) ? "la impresora predeterminada" : dlg.Perfil.Impresora)}».\n\nColoque el papel de seguridad en la impresora. ¿Desea continuar?",
+                       $"{dlg.Paginas.Count} cara(s) en papel de seguridad, en «{NombreImpresora(dlg.Perfil)}».\n\nColoque el papel de seguridad en la impresora. ¿Desea continuar?",
             "Imprimir testimonio")) return;
-        await ImprimirAsync(dlg.Paginas, null, $"Testimonio escritura {esc.Numero}",
-            marcarImpresa: false, perfilUsar: dlg.Perfil, fuenteUsar: dlg.Fuente);
-        // ImprimirAsync sets a status beginning with "Enviado" only after the whole job went out.
-        // A cancelled or failed print leaves another message, so the testimony count is raised
-        // only on success and only if the same deed is still open. Changing that status text in
-        // ImprimirAsync breaks this check.
-        if (_vm.Estado.StartsWith("Enviado", StringComparison.Ordinal) && _vm.Actual?.Id == esc.Id)
+        // ImprimirAsync answers true only after the whole job went out, so the testimony count is
+        // raised only on success and only if the same deed is still open.
+        if (await ImprimirAsync(dlg.Paginas, null, $"Testimonio escritura {esc.Numero}",
+                marcarImpresa: false, perfilUsar: dlg.Perfil, fuenteUsar: dlg.Fuente) && _vm.Actual?.Id == esc.Id)
         {
             // Max keeps the highest number issued, so reprinting an earlier copy does not lower
             // the count.
