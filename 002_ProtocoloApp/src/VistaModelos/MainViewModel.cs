@@ -22,6 +22,7 @@ namespace Protocolo.App.VistaModelos
         private DispatcherTimer? _relojAutoguardado;
         private int _restante;
         private bool _autoguardando;
+        private int _cargas;
 
         public ObservableCollection<LibroProtocolo> Libros { get; } = new();
         public ObservableCollection<Escritura> Escrituras { get; } = new();
@@ -225,14 +226,19 @@ namespace Protocolo.App.VistaModelos
         public async Task CargarEscriturasAsync(Guid? seleccionar = null)
         {
             // The list is cleared before the book check, so with no book the list stays empty.
+            var carga = ++_cargas;
             Escrituras.Clear();
             if (LibroActual is null) return;
             // Filters are refreshed before the active names are read, so that tags removed from
             // the database stop filtering.
             await RefrescarFiltrosAsync();
             var activas = FiltrosEtiqueta.Where(f => f.Activa).Select(f => f.Nombre).ToList();
+            var escrituras = await Datos.EscriturasAsync(LibroActual.Id);
+            // A reload started while this one awaited (typing, a save, a filter) fills the list
+            // alone, so overlapping reloads neither duplicate deeds nor mix their filters.
+            if (carga != _cargas) return;
             // The open deed keeps its own object in the list, so reselecting it shows its edits.
-            foreach (var e in (await Datos.EscriturasAsync(LibroActual.Id)).Select(d => d.Id == Actual?.Id ? Actual : d))
+            foreach (var e in escrituras.Select(d => d.Id == Actual?.Id ? Actual : d))
             {
                 // La escritura debe llevar TODAS las etiquetas activas (intersección)
                 if (activas.Any(a => !EtiquetasUtil.Tiene(e.Etiquetas, a))) continue;
@@ -310,7 +316,15 @@ namespace Protocolo.App.VistaModelos
             // also stops its autosave countdown.
             if (Modificada && Actual is not null)
             {
-                await Datos.GuardarAsync(Actual);
+                // The selector discards this task, so a failed save is shown here. The open deed
+                // stays open with its edits, and the list selection is cleared so a new click retries.
+                try { await Datos.GuardarAsync(Actual); }
+                catch (Exception ex)
+                {
+                    Estado = $"No se pudo guardar la escritura N.° {Actual.Numero}: {ex.Message}";
+                    _seleccionada = null; OnPropertyChanged(nameof(Seleccionada));
+                    return;
+                }
                 Modificada = false;
             }
             // A stored start is used only when folio, side and row are all set. Otherwise the next
