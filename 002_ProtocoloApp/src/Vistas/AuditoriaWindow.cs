@@ -150,6 +150,10 @@ public sealed class AuditoriaWindow : Window
         catch (Exception ex)
         {
             Bitacora.Error("Auditoría técnica", ex);
+            // The box leaves its «checking» state: the requirements were not confirmed.
+            _chkCumple.IsChecked = false;
+            _chkCumple.Content = "No se pudieron revisar los requisitos previos";
+            _chkCumple.Foreground = Rojo;
             _contenido.Children.Clear();
             _contenido.Children.Add(new TextBlock
             {

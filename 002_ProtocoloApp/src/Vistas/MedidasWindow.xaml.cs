@@ -514,8 +514,11 @@ public partial class MedidasWindow : Window
         var tbX = frente ? FCx : VCx;
         // The correction adds to the current offset, so repeated corrections accumulate. Example:
         // Y is 2 mm and the page printed 5 mm low, so Y becomes -3 mm.
-        double y = NL(tbY);
-        double x = NL(tbX);
+        double y, x;
+        // A calibration box that doesn't hold a number is reported, as Guardar does, instead of
+        // crashing the window.
+        try { y = NL(tbY); x = NL(tbX); }
+        catch (FormatException ex) { MessageBox.Show(this, ex.Message, Title); return; }
         // La hoja salió desplazada: para corregir hay que moverla tanto como quedó corrida, en el sentido contrario.
         if (resp["vert"] == vert[1]) y -= mmv;        // quedó ABAJO → subir
         else if (resp["vert"] == vert[2]) y += mmv;   // quedó ARRIBA → bajar
