@@ -25,9 +25,10 @@ public sealed class ServicioImpresion
         try
         {
             using var server = new LocalPrintServer();
-            return server.GetPrintQueues(
-                    new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                .Select(q => q.FullName)
+            using var colas = server.GetPrintQueues(
+                new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            // Each queue is released once its name is read.
+            return colas.Select(q => { using (q) return q.FullName; })
                 .OrderBy(n => n)
                 .ToList();
         }
@@ -42,7 +43,7 @@ public sealed class ServicioImpresion
     /// </summary>
     public static string? ImpresoraPredeterminada()
     {
-        try { return LocalPrintServer.GetDefaultPrintQueue().FullName; }
+        try { using var cola = LocalPrintServer.GetDefaultPrintQueue(); return cola.FullName; }
         catch { return null; }
     }
 
@@ -107,13 +108,16 @@ public sealed class ServicioImpresion
     private static PrintQueue AbrirCola(string nombre)
     {
         // A blank name falls back to the default queue. Otherwise the full name is matched
-        // case-insensitively, and the caller disposes the returned queue.
+        // case-insensitively, and the caller disposes the returned queue. The queues that don't
+        // match are released here; the server stays with the queue it hosts.
         if (string.IsNullOrWhiteSpace(nombre))
             return LocalPrintServer.GetDefaultPrintQueue();
         var server = new LocalPrintServer();
-        return server.GetPrintQueues(
-                new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-            .FirstOrDefault(q => string.Equals(q.FullName, nombre, StringComparison.OrdinalIgnoreCase))
+        var colas = server.GetPrintQueues(
+            new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+        var cola = colas.FirstOrDefault(q => string.Equals(q.FullName, nombre, StringComparison.OrdinalIgnoreCase));
+        foreach (var otra in colas) if (otra != cola) otra.Dispose();
+        return cola
             ?? throw new InvalidOperationException($"No se encontró la impresora \"{nombre}\". Revise Calibrar.");
     }
 

@@ -37,7 +37,7 @@ public static class AuditoriaTecnica
         var it = r.Items;
 
         // --- Equipo y sistema operativo --------------------------------------
-        var nt = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+        using var nt = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
         // Returns null when the registry key or the value is missing, so the interpolated OS line
         // just shows a gap.
         string? Val(string n) => nt?.GetValue(n)?.ToString();
@@ -176,7 +176,7 @@ public static class AuditoriaTecnica
         try
         {
             using var servidor = new LocalPrintServer();
-            try { predeterminada = LocalPrintServer.GetDefaultPrintQueue().FullName; } catch { }
+            try { using var colaPredeterminada = LocalPrintServer.GetDefaultPrintQueue(); predeterminada = colaPredeterminada.FullName; } catch { }
 
             // Connections adds printers shared from another computer (\\server\name) to the local
             // queues.
@@ -508,10 +508,11 @@ public static class AuditoriaTecnica
         try
         {
             using var servidor = new LocalPrintServer();
+            using var colas = servidor.GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections]);
             // First throws when the printer is not found; the catch below turns that into an error
-            // item.
-            using var cola = servidor.GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections])
-                                     .First(x => string.Equals(x.FullName, impresora, StringComparison.OrdinalIgnoreCase));
+            // item. The queues that don't match are released at once.
+            using var cola = colas.First(x => string.Equals(x.FullName, impresora, StringComparison.OrdinalIgnoreCase));
+            foreach (var otra in colas) if (otra != cola) otra.Dispose();
             // All comparisons are made in driver units. The 3 mm tolerance is 3 × 96 / 25.4 ≈ 11.3
             // units.
             double w = Dip(perfil.PapelAnchoMm), h = Dip(perfil.PapelAltoMm), tol = Dip(3);
