@@ -142,9 +142,9 @@ public static class ComandosRestauracion
         if (string.IsNullOrWhiteSpace(predProtocolo)) predProtocolo = predeterminadaWindows;
         if (!string.IsNullOrWhiteSpace(predProtocolo))
         {
-            // WQL treats the backslash as an escape character, so backslashes are doubled after
-            // quoting. For example, \\srv\imp becomes \\\\srv\\imp in the filter.
-            L($"(Get-CimInstance -ClassName Win32_Printer -Filter \"Name='" + Q(predProtocolo).Replace(@"\", @"\\") + "'\") | Invoke-CimMethod -MethodName SetDefaultPrinter");
+            // The name is compared by PowerShell as a single-quoted literal rather than inside a WQL
+            // filter, so apostrophes, dollar signs and backslashes (\\srv\imp) need no WQL escape.
+            L($"Get-CimInstance -ClassName Win32_Printer | Where-Object Name -eq '{Q(predProtocolo)}' | Invoke-CimMethod -MethodName SetDefaultPrinter");
             L("# Vertical, una cara y a color (Nuevo Protocolo pide escala 100 % y el papel exacto al imprimir):");
             L($"Set-PrintConfiguration -PrinterName '{Q(predProtocolo)}' -DuplexingMode OneSided -Color $true");
             L($"Get-PrintConfiguration -PrinterName '{Q(predProtocolo)}'");

@@ -41,8 +41,12 @@ public static class Estadisticas
             lock (Candado)
             {
                 // Read, update and write all happen under the lock so two threads cannot lose each
-                // other's counts. The lock does not cover other processes.
-                var todos = Leer();
+                // other's counts. The lock does not cover other processes. A file that cannot be
+                // read right now (held by another process, an I/O error) throws to the catch below,
+                // so this job goes uncounted instead of the earlier months being overwritten.
+                List<MesImpresion> todos;
+                try { todos = File.Exists(Archivo) ? JsonSerializer.Deserialize<List<MesImpresion>>(File.ReadAllText(Archivo)) ?? new() : new(); }
+                catch (JsonException) { todos = new(); }
                 // The "yyyy-MM" key uses local time, and it sorts chronologically as text, which
                 // is what the OrderBy on Mes relies on.
                 string clave = DateTime.Now.ToString("yyyy-MM");
@@ -80,8 +84,8 @@ public static class Estadisticas
         try
         {
             if (!File.Exists(Archivo)) return new();
-            // An unreadable or corrupt file reads as empty, and the next Registrar then writes a
-            // file holding only the current month.
+            // An unreadable or corrupt file reads as empty. Only a corrupt one is replaced by the
+            // next Registrar, with a file holding the current month.
             return JsonSerializer.Deserialize<List<MesImpresion>>(File.ReadAllText(Archivo)) ?? new();
         }
         catch { return new(); }

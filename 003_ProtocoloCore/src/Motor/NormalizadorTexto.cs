@@ -64,9 +64,10 @@ public static class NormalizadorTexto
     }
 
     /// <summary>
-    /// Runs of spaces yield no empty words.
+    /// Runs of spaces yield no empty words. Entries are not trimmed, because trimming would strip
+    /// NBSP from word edges.
     /// </summary>
     private static IEnumerable<string> Palabras(string linea)
-        => linea.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        => linea.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Where(p => p.Length > 0); // NBSP permanece: no es separador
 }
