@@ -225,8 +225,8 @@ namespace Protocolo.App.VistaModelos
 
         public async Task CargarEscriturasAsync(Guid? seleccionar = null)
         {
-            // The list is cleared before the book check, so with no book the list stays empty.
             var carga = ++_cargas;
+            // The list is cleared before the book check, so with no book the list stays empty.
             Escrituras.Clear();
             if (LibroActual is null) return;
             // Filters are refreshed before the active names are read, so that tags removed from
