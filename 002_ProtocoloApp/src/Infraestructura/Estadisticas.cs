@@ -45,7 +45,7 @@ public static class Estadisticas
                 // read right now (held by another process, an I/O error) throws to the catch below,
                 // so this job goes uncounted instead of the earlier months being overwritten.
                 List<MesImpresion> todos;
-                try { todos = File.Exists(Archivo) ? JsonSerializer.Deserialize<List<MesImpresion>>(File.ReadAllText(Archivo)) ?? new() : new(); }
+                try { todos = LeerArchivo(); }
                 catch (JsonException) { todos = new(); }
                 // The "yyyy-MM" key uses local time, and it sorts chronologically as text, which
                 // is what the OrderBy on Mes relies on.
@@ -83,11 +83,13 @@ public static class Estadisticas
     {
         try
         {
-            if (!File.Exists(Archivo)) return new();
             // An unreadable or corrupt file reads as empty. Only a corrupt one is replaced by the
             // next Registrar, with a file holding the current month.
-            return JsonSerializer.Deserialize<List<MesImpresion>>(File.ReadAllText(Archivo)) ?? new();
+            return LeerArchivo();
         }
         catch { return new(); }
     }
+
+    private static List<MesImpresion> LeerArchivo() => File.Exists(Archivo)
+        ? JsonSerializer.Deserialize<List<MesImpresion>>(File.ReadAllText(Archivo)) ?? new() : new();
 }
