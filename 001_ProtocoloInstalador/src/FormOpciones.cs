@@ -19,7 +19,7 @@ internal sealed class FormOpciones : Form
 
     public FormOpciones(Instalacion inst, string versionNueva)
     {
-        Text = "Nuevo Protocolo — Instalador";
+        Text = Program.Titulo;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;

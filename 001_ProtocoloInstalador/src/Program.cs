@@ -106,26 +106,26 @@ internal static class Program
 
         // Lanzar la desinstalación y esperar a que termine.
         var (ejec, args) = inst.ComandoDesinstalar();
-        var psi = new System.Diagnostics.ProcessStartInfo(ejec, args) { UseShellExecute = false };
-        using (var p = System.Diagnostics.Process.Start(psi))
+        var psi = new ProcessStartInfo(ejec, args) { UseShellExecute = false };
+        using (var p = Process.Start(psi))
         {
             p?.WaitForExit();
         }
 
         // Confirmar que se quitó.
-        var quedo = false;
+        var quitado = false;
         // Polls up to 20 times at 500 ms (about 10 seconds), so a registry entry or Update.exe
         // still present just after the uninstaller exits is not reported as a failure.
         for (int i = 0; i < 20; i++)
         {
-            quedo = Instalacion.Buscar(IdPaquete, NombreApp, CarpetaInstalacion) == null;
-            if (quedo)
+            quitado = Instalacion.Buscar(IdPaquete, NombreApp, CarpetaInstalacion) == null;
+            if (quitado)
             {
                 break;
             }
             System.Threading.Thread.Sleep(500);
         }
-        if (!quedo)
+        if (!quitado)
         {
             MessageBox.Show(
                 "No se pudo completar la desinstalación.\n" +
@@ -272,8 +272,8 @@ internal static class Program
 
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(temp) { UseShellExecute = false };
-            using var p = System.Diagnostics.Process.Start(psi);
+            var psi = new ProcessStartInfo(temp) { UseShellExecute = false };
+            using var p = Process.Start(psi);
             p.WaitForExit();
             // Setup's exit code becomes this program's exit code.
             return p.ExitCode;
