@@ -234,7 +234,7 @@ public sealed class ServicioDatos
 
         // Folios distintos (por libro) que ocupan las escrituras ya impresas, y la fecha
         // de la primera de ellas.
-        var imp = await db.Escrituras.AsNoTracking()
+        var impresas = await db.Escrituras.AsNoTracking()
             .Where(e => (e.Estado == EstadoEscritura.Impresa || e.Estado == EstadoEscritura.Firmada)
                         && e.FolioInicio != null && e.FolioFin != null)
             .Select(e => new { e.LibroId, Inicio = e.FolioInicio!.Value, Fin = e.FolioFin!.Value, e.Fecha })
@@ -242,9 +242,9 @@ public sealed class ServicioDatos
         // Each printed deed covers folios Inicio..Fin. Shared folios are counted once per book,
         // for example deeds on 3–5 and 5–6 give 4. When Fin is before Inicio, one folio is
         // counted, because Range throws on a negative count.
-        var caras = imp.SelectMany(e => Enumerable.Range(e.Inicio, Math.Max(1, e.Fin - e.Inicio + 1)).Select(f => (e.LibroId, f))).Distinct().Count();
+        var hojas = impresas.SelectMany(e => Enumerable.Range(e.Inicio, Math.Max(1, e.Fin - e.Inicio + 1)).Select(f => (e.LibroId, f))).Distinct().Count();
         // Min throws on an empty list, so no printed deeds gives null.
-        var primera = imp.Count != 0 ? imp.Min(e => e.Fecha) : (DateTime?)null;
+        var primera = impresas.Count != 0 ? impresas.Min(e => e.Fecha) : (DateTime?)null;
 
         string integridad;
         var conexion = db.Database.GetDbConnection();
@@ -265,7 +265,7 @@ public sealed class ServicioDatos
         // The size covers the main file only, not the WAL. A missing file reports 0.
         var tamano = File.Exists(ruta) ? new FileInfo(ruta).Length : 0;
         return new EstadoBase(libros, escrituras, perfiles, notarios, integridad, tamano, ruta,
-                              caras, imp.Count, primera);
+                              hojas, impresas.Count, primera);
     }
 
     // ---------------------------------------------------------------- libros
