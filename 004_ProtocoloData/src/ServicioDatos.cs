@@ -59,8 +59,8 @@ public sealed class ServicioDatos
             // This queries the database, so a protocol profile added just above and not yet saved
             // is not seen. With no stored default, the testimony profile gets an empty printer
             // name.
-            var imp = await db.PerfilesImpresion.Where(p => p.Predeterminado).Select(p => p.Impresora).FirstOrDefaultAsync() ?? "";
-            db.PerfilesImpresion.Add(PerfilImpresion.NuevoTestimonio(imp));
+            var impresora = await db.PerfilesImpresion.Where(p => p.Predeterminado).Select(p => p.Impresora).FirstOrDefaultAsync() ?? "";
+            db.PerfilesImpresion.Add(PerfilImpresion.NuevoTestimonio(impresora));
         }
 
         if (!await db.Plantillas.AnyAsync())
@@ -130,9 +130,9 @@ public sealed class ServicioDatos
                 }
             }
 
-            await using var v = conexion.CreateCommand();
-            v.CommandText = "PRAGMA user_version;";
-            var version = Convert.ToInt64(await v.ExecuteScalarAsync());
+            await using var consulta = conexion.CreateCommand();
+            consulta.CommandText = "PRAGMA user_version;";
+            var version = Convert.ToInt64(await consulta.ExecuteScalarAsync());
 
             // user_version starts at 0 on a fresh file, so the one-time change runs exactly once
             // per database.
