@@ -379,7 +379,7 @@ public sealed class ServicioDatos
 
         // Duplicates are dropped ignoring case. The spelling of the first occurrence is kept.
         var conjunto = crudas
-            .SelectMany(Protocolo.Core.Utilidades.EtiquetasUtil.Separar)
+            .SelectMany(EtiquetasUtil.Separar)
             .Distinct(StringComparer.OrdinalIgnoreCase);
 
         return conjunto.OrderBy(e => e, StringComparer.CurrentCultureIgnoreCase).ToList();
