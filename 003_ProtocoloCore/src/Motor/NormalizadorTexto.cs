@@ -21,8 +21,8 @@ public static class NormalizadorTexto
         if (corrido)
         {
             // Continuous mode flattens the segments, so line breaks act like spaces.
-            var paloabras = segmentos.SelectMany(Palabras).ToList();
-            if (paloabras.Count > 0) result.Add(paloabras);   // corrida continua (§17.5)
+            var palabras = segmentos.SelectMany(Palabras).ToList();
+            if (palabras.Count > 0) result.Add(palabras);   // corrida continua (§17.5)
         }
         else
         {
