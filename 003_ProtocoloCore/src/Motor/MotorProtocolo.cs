@@ -19,10 +19,10 @@ public sealed class PaginaProtocolo
     public List<FiguraLibre> Figuras { get; } = new();
 }
 
-/// <summary>Opciones de proceso (la "Interfaz de Proceso" del APÉNDICE B).</summary>
+/// <summary>Opciones de proceso.</summary>
 public sealed class OpcionesProceso
 {
-    /// <summary>Cara en la que arranca la ruta del texto continuo (§17.1 del APÉNDICE).</summary>
+    /// <summary>Cara en la que arranca la ruta del texto continuo.</summary>
     public Cara CaraInicio { get; init; } = Cara.Frente;
     /// <summary>Renglón de inicio dentro de la hoja (1-based). Default 1.</summary>
     public int RenglonInicio { get; init; } = 1;
@@ -30,9 +30,9 @@ public sealed class OpcionesProceso
     public int FolioInicio { get; init; } = 1;
     /// <summary>true = flujo de continuo sin encabezado. false = parrafeo por renglón.</summary>
     public bool TextoCorrido { get; init; } = true;
-    /// <summary>Justificación de líneas medias (izquierda..derecha). El renglón de cierre queda a la izquierda. §17.4.</summary>
+    /// <summary>Justificación de líneas medias (izquierda..derecha). El renglón de cierre queda a la izquierda.</summary>
     public bool Justificar { get; init; } = true;
-    /// <summary>Estilo de relleno del renglón de cierre (Segmento F).</summary>
+    /// <summary>Estilo de relleno del renglón de cierre.</summary>
     public EstiloRelleno Relleno { get; init; } = EstiloRelleno.Guiones;
 }
 
@@ -58,9 +58,9 @@ public sealed class ResultadoProceso
 }
 
 /// <summary>
-/// Motor de protocolo: Texto -> Normalización -> Palabras -> líneas medidas (Segmento B) ->
-/// paginación por caras. Mediciones desde el modelo, nunca desde UIA, render ni impresora
-/// (Apéndice C §44.1, §44.3). El renglón de cierre queda a la izquierda.
+/// Motor de protocolo: Texto -> Normalización -> Palabras -> líneas medidas ->
+/// paginación por caras. Mediciones desde el modelo, nunca desde UIA, render ni impresora.
+/// El renglón de cierre queda a la izquierda.
 /// </summary>
 public sealed class MotorProtocolo
 {
@@ -79,12 +79,12 @@ public sealed class MotorProtocolo
         // splitting are measured once per call.
         var cache = new Dictionary<string, double>(StringComparer.Ordinal);
         double Ancho(string s) { if (!cache.TryGetValue(s, out var w)) { w = _medidor.AnchoMm(s, fuente); cache[s] = w; } return w; }
-        double anchoEspacio = Ancho(" "); // Espaciado A: 1 espacio ASCII exacto.
+        double anchoEspacio = Ancho(" "); // 1 espacio ASCII exacto.
 
         var paginas = new List<PaginaProtocolo>();
         int folio = op.FolioInicio; var cara = op.CaraInicio; int renglon = op.RenglonInicio;
         var pagina = new PaginaProtocolo { Folio = folio, Cara = cara };
-        void Salto()  // §19.3: corte de página en fin de cara.
+        void Salto()  // corte de página en fin de cara.
         {
             // The face turns only after its last row. Frente keeps the folio, and Vuelto moves to
             // Frente of the next folio. With 25 rows, row 25 of Vuelto on folio 3 goes to row 1 of
@@ -99,7 +99,7 @@ public sealed class MotorProtocolo
 
         // This is captured before any line is placed, so empty text still reports where it would
         // have started.
-        var inicio = new PosicionProtocolo(folio, cara, renglon);  // antes de colocar nada (§42.5)
+        var inicio = new PosicionProtocolo(folio, cara, renglon);  // antes de colocar nada
         PosicionProtocolo? fin = null;
 
         foreach (var parrafo in NormalizadorTexto.Parrafos(texto, op.TextoCorrido))
@@ -122,7 +122,7 @@ public sealed class MotorProtocolo
                     // word that fits exactly.
                     if (candidato <= maximo + 0.01)
                     {
-                        linea.Add(cola.Dequeue());  // entero a la derecha: pieza indivisible (§23.2)
+                        linea.Add(cola.Dequeue());  // entero a la derecha: pieza indivisible
                         acumulado = candidato;
                         continue;
                     }
@@ -160,7 +160,7 @@ public sealed class MotorProtocolo
         return new ResultadoProceso { Paginas = paginas, Inicio = inicio, Fin = fin ?? inicio, Siguiente = primeraLibre };
     }
 
-    /// <summary>Entrelínea §21.8: línea única desplazada a la posición pedida, sin puntos.</summary>
+    /// <summary>Entrelínea: línea única desplazada a la posición pedida, sin puntos.</summary>
     public static PaginaProtocolo Entrelinea(string texto, Cara cara, int renglon, int folio, GeometriaHoja hoja)
     {
         var pagina = new PaginaProtocolo { Folio = folio, Cara = cara };

@@ -9,7 +9,7 @@ public static class NormalizadorTexto
     private const char EspacioDuro = '\u00A0';
 
     /// <summary>
-    /// Parrafeo §17: en texto corrido los \n de la entrada no cortan, todo es una corrida continua.
+    /// Parrafeo: en texto corrido los \n de la entrada no cortan, todo es una corrida continua.
     /// En modo por renglón: cada párrafo independiente.
     /// </summary>
     public static IReadOnlyList<IReadOnlyList<string>> Parrafos(string texto, bool corrido)
@@ -22,7 +22,7 @@ public static class NormalizadorTexto
         {
             // Continuous mode flattens the segments, so line breaks act like spaces.
             var palabras = segmentos.SelectMany(Palabras).ToList();
-            if (palabras.Count > 0) result.Add(palabras);   // corrida continua (§17.5)
+            if (palabras.Count > 0) result.Add(palabras);   // corrida continua
         }
         else
         {
@@ -36,7 +36,7 @@ public static class NormalizadorTexto
         return result;
     }
 
-    /// <summary>Multilinea §19.7: quita controles (soft hyphen incluida), saltos de línea -> \n, otros espacios -> un espacio.</summary>
+    /// <summary>Multilinea: quita controles (soft hyphen incluida), saltos de línea -> \n, otros espacios -> un espacio.</summary>
     public static string Limpiar(string? texto)
     {
         if (string.IsNullOrEmpty(texto)) return "";
@@ -44,16 +44,16 @@ public static class NormalizadorTexto
         for (int i = 0; i < texto.Length; i++)
         {
             char c = texto[i];
-            if (c == '\u00AD' || c == '\u200B' || c == '\uFEFF') continue;   // §41.3
+            if (c == '\u00AD' || c == '\u200B' || c == '\uFEFF') continue;
             // CRLF becomes one break, and a lone CR also becomes one.
-            if (c == '\r') { if (i + 1 < texto.Length && texto[i + 1] == '\n') i++; sb.Append('\n'); continue; }   // §19.7.2
+            if (c == '\r') { if (i + 1 < texto.Length && texto[i + 1] == '\n') i++; sb.Append('\n'); continue; }
             // This must come before the IsWhiteSpace check, because these characters count as
             // whitespace and would otherwise become spaces.
-            if (c == '\n' || c == '\v' || c == '\f' || c == '\u2028' || c == '\u2029') { sb.Append('\n'); continue; } // §19.7.1
+            if (c == '\n' || c == '\v' || c == '\f' || c == '\u2028' || c == '\u2029') { sb.Append('\n'); continue; }
             if (c == '\t') { sb.Append(' '); continue; }                     // tabulador -> un espacio
             // This must also precede IsWhiteSpace, because NBSP counts as whitespace in .NET and
             // would turn into a word separator.
-            if (c == EspacioDuro) { sb.Append(EspacioDuro); continue; }      // §17.7: U+00A0 se conserva íntegro
+            if (c == EspacioDuro) { sb.Append(EspacioDuro); continue; }      // U+00A0 se conserva íntegro
             if (char.IsWhiteSpace(c)) { sb.Append(' '); continue; }          // otros espacios -> un espacio
             // This comes after the line break and tab checks, because those characters are
             // controls too.
