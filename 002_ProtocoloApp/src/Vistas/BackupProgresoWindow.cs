@@ -54,7 +54,7 @@ public sealed class BackupProgresoWindow : Window
             ((RotateTransform)arco.RenderTransform).BeginAnimation(RotateTransform.AngleProperty, spin);
         };
 
-        var _paso = this._paso = new TextBlock
+        _paso = new TextBlock
         {
             Foreground = new SolidColorBrush(Color.FromRgb(0x5B, 0x64, 0x75)),
             TextAlignment = TextAlignment.Center,
