@@ -324,10 +324,10 @@ public partial class MainWindow : Window
         CintaPanel.Margin = vertical ? new Thickness(8, 10, 8, 10) : new Thickness(8, 6, 8, 4);
         // The children are copied to a list before the loop because the loop reorders children of
         // the groups.
-        var cabecillas = CintaPanel.Children.OfType<UIElement>().ToList();
+        var elementos = CintaPanel.Children.OfType<UIElement>().ToList();
         var estiloHorizontal = (Style)FindResource("BotonMac");
         var estiloVertical = (Style)FindResource("BotonLateral");
-        foreach (var el in cabecillas)
+        foreach (var el in elementos)
         {
             // separadores verticales ⇄ horizontales
             if (el is Border sep)
@@ -659,10 +659,10 @@ public partial class MainWindow : Window
         var ventana = new FuncionesWindow(this);
         // The setting is read before the dialog, so the entrance animation replays only when
         // animations were just switched on.
-        bool AninAntes = Funciones.Actual.Animaciones;
+        bool animacionesAntes = Funciones.Actual.Animaciones;
         ventana.ShowDialog();
         AplicarFunciones();
-        if (!AninAntes && Funciones.Actual.Animaciones) Animaciones.Entrada(this);
+        if (!animacionesAntes && Funciones.Actual.Animaciones) Animaciones.Entrada(this);
         var o = Funciones.Actual;
         _vm.Estado = $"Funciones: ortografía {(o.Ortografia ? "activada" : "desactivada")} · tildes {(o.Tildes ? "activada" : "desactivada")} · " +
                      $"Filólogo {(o.Filologo ? "ACTIVADO" : "desactivado")}.";
