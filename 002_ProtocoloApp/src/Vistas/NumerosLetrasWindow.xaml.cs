@@ -52,11 +52,11 @@ public partial class NumerosLetrasWindow : Window
         {
             letras = CmbTipo.SelectedIndex switch
             {
-                1 => NumeroALetras.IntentarLeer(texto, out decimal entero)
-                    ? NumeroALetras.Monto(entero, "colón", "colones", "céntimos", true)
+                1 => NumeroALetras.IntentarLeer(texto, out decimal colones)
+                    ? NumeroALetras.Monto(colones, "colón", "colones", "céntimos", true)
                     : "",
-                2 => NumeroALetras.IntentarLeer(texto, out decimal doblar)
-                    ? NumeroALetras.Monto(doblar, "dólar", "dólares", "centavos", true)
+                2 => NumeroALetras.IntentarLeer(texto, out decimal dolares)
+                    ? NumeroALetras.Monto(dolares, "dólar", "dólares", "centavos", true)
                     : "",
                 3 => LeerFecha(texto) is DateTime fecha
                     ? FechaALetras.Fecha(fecha, true)
