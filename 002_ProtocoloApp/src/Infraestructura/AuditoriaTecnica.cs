@@ -151,8 +151,8 @@ public static class AuditoriaTecnica
         {
             // SQLite's integrity check returns the single word "ok" when nothing is damaged. Any
             // other text is the list of problems and is shown as is.
-            bool db_ok = string.Equals(db.Integridad, "ok", StringComparison.OrdinalIgnoreCase);
-            it.Add(new ItemAuditoria("Base de datos", "Revisión de integridad (SQLite)", db_ok ? "ok (sin daños)" : db.Integridad, db_ok));
+            bool integra = string.Equals(db.Integridad, "ok", StringComparison.OrdinalIgnoreCase);
+            it.Add(new ItemAuditoria("Base de datos", "Revisión de integridad (SQLite)", integra ? "ok (sin daños)" : db.Integridad, integra));
             it.Add(new ItemAuditoria("Base de datos", "Libros / escrituras", $"{db.Libros} libro(s) · {db.Escrituras} escritura(s)"));
             it.Add(new ItemAuditoria("Base de datos", "Perfiles / notarios", $"{db.Perfiles} perfil(es) · {db.Notarios} notario(s)"));
             it.Add(new ItemAuditoria("Base de datos", "Tamaño", $"{db.TamanoBytes / 1024.0:0} KB"));
@@ -654,8 +654,8 @@ public static class AuditoriaTecnica
         try
         {
             // Blocks the audit thread until the data is read; this method has no async path.
-            var r = Servicios.Datos.LibrosAsync().GetAwaiter().GetResult();
-            if (r.Count == 0) { it.Add(new ItemAuditoria("Estructura del protocolo", "Tomos", "No hay tomos registrados", false)); return; }
+            var libros = Servicios.Datos.LibrosAsync().GetAwaiter().GetResult();
+            if (libros.Count == 0) { it.Add(new ItemAuditoria("Estructura del protocolo", "Tomos", "No hay tomos registrados", false)); return; }
             // Uses the same profile choice as the requirements, and 30 lines per side when there
             // is no protocol profile.
             int renglones = (perfiles.FirstOrDefault(p => p.Tipo == TipoHoja.Protocolo && p.Predeterminado)
@@ -665,7 +665,7 @@ public static class AuditoriaTecnica
             var todas = new List<(LibroProtocolo Libro, Escritura E)>();
             // Books are visited in number order, so each deed is paired with its book and the
             // report lists books in sequence.
-            foreach (var l in r.OrderBy(x => x.Numero))
+            foreach (var l in libros.OrderBy(x => x.Numero))
             {
                 var esc = Servicios.Datos.EscriturasAsync(l.Id).GetAwaiter().GetResult();
                 todas.AddRange(esc.Select(e => (l, e)));
@@ -691,8 +691,8 @@ public static class AuditoriaTecnica
 
             // The current book is the highest-numbered open one, or the highest-numbered book when
             // all are closed.
-            var libroActual = r.Where(l => l.Estado == EstadoLibro.Abierto).OrderByDescending(l => l.Numero).FirstOrDefault()
-                              ?? r.OrderByDescending(l => l.Numero).First();
+            var libroActual = libros.Where(l => l.Estado == EstadoLibro.Abierto).OrderByDescending(l => l.Numero).FirstOrDefault()
+                              ?? libros.OrderByDescending(l => l.Numero).First();
             // The last-deed check, the review list and the index checks use only the current book;
             // the counts further down use every book.
             var delTomo = todas.Where(x => x.Libro.Id == libroActual.Id).Select(x => x.E).ToList();
@@ -718,24 +718,24 @@ public static class AuditoriaTecnica
             it.Add(new ItemAuditoria("Estructura del protocolo", $"Escrituras por revisar (tomo {libroActual.Numero})",
                 sinRevisar.Count == 0 ? "Ninguna" : $"{sinRevisar.Count}: N.° " + string.Join(", ", sinRevisar.Take(20)) + (sinRevisar.Count > 20 ? "…" : ""),
                 sinRevisar.Count == 0));
-            var estados = todas.Select(x => x.E).ToList();
+            var escrituras = todas.Select(x => x.E).ToList();
             it.Add(new ItemAuditoria("Estructura del protocolo", "Escrituras por estado",
                 string.Join(" · ", Enum.GetValues<EstadoEscritura>().Select(s => $"{s}: {todas.Count(x => x.E.Estado == s)}"))));
 
             // Clientes (otorgantes) con cédula o número de identificación.
-            var otorgantes = estados.SelectMany(e => AuditoriaTecnica.Lineas(e.Otorgantes)).ToList();
+            var otorgantes = escrituras.SelectMany(e => AuditoriaTecnica.Lineas(e.Otorgantes)).ToList();
             // A line counts as having an ID when it holds at least 8 characters that start and end
             // with a digit, with only digits, hyphens or spaces between. For example,
             // "1-2345-6789" matches. The count is per line, not per deed.
             int sinCedula = otorgantes.Count(o => !System.Text.RegularExpressions.Regex.IsMatch(o, @"\d[\d\- ]{6,}\d"));
             // Deeds whose field is empty or only whitespace.
-            int sinOtorgantes = estados.Count(e => string.IsNullOrWhiteSpace(e.Otorgantes));
+            int sinOtorgantes = escrituras.Count(e => string.IsNullOrWhiteSpace(e.Otorgantes));
             it.Add(new ItemAuditoria("Estructura del protocolo", "Clientes (otorgantes)",
                 $"{otorgantes.Count} registrado(s) · {sinCedula} sin número de cédula · {sinOtorgantes} escritura(s) sin otorgantes",
                 sinOtorgantes == 0 && sinCedula == 0));
 
             // Testimonios.
-            var conTestimonio = estados.Where(e => e.TestimoniosExpedidos > 0).ToList();
+            var conTestimonio = escrituras.Where(e => e.TestimoniosExpedidos > 0).ToList();
             // Deeds that have testimonies but no date are counted but cannot be the latest one.
             var ultimoTest = conTestimonio.Where(e => e.FechaUltimoTestimonio != null).OrderByDescending(e => e.FechaUltimoTestimonio).FirstOrDefault();
             it.Add(new ItemAuditoria("Estructura del protocolo", "Testimonios",
@@ -744,15 +744,15 @@ public static class AuditoriaTecnica
                                            (ultimoTest != null ? $" · último: escritura N.° {ultimoTest.Numero} el {ultimoTest.FechaUltimoTestimonio:dd/MM/yyyy}" : "")));
 
             // Índice de quincenas.
-            var hoy = RevisionEstructura.Quincena(DateTime.Today);
+            var quincenaActual = RevisionEstructura.Quincena(DateTime.Today);
             // Compares dates only, so a deed signed at any hour on the last day still belongs to
             // the period.
-            var enQuincena = delTomo.Where(e => e.Fecha.Date >= hoy.Inicio && e.Fecha.Date <= hoy.Fin).ToList();
+            var enQuincena = delTomo.Where(e => e.Fecha.Date >= quincenaActual.Inicio && e.Fecha.Date <= quincenaActual.Fin).ToList();
             it.Add(new ItemAuditoria("Estructura del protocolo", "Índice de la quincena actual",
                 $"{RevisionEstructura.NombreQuincena(DateTime.Today)}: {enQuincena.Count} escritura(s), {enQuincena.Count(e => e.IndiceRemitido)} remitida(s)"));
             // Only periods that ended before the current one are pending. The current period is
             // still open and is not counted.
-            var pendientesIndice = delTomo.Where(e => !e.IndiceRemitido && e.Fecha.Date < hoy.Inicio)
+            var pendientesIndice = delTomo.Where(e => !e.IndiceRemitido && e.Fecha.Date < quincenaActual.Inicio)
                 .GroupBy(e => RevisionEstructura.Quincena(e.Fecha).Inicio).OrderBy(g => g.Key).ToList();
             it.Add(new ItemAuditoria("Estructura del protocolo", "Índices pendientes de quincenas anteriores",
                 pendientesIndice.Count == 0 ? "Ninguno" : string.Join("; ", pendientesIndice.Take(8).Select(g => $"{RevisionEstructura.NombreQuincena(g.Key)}: {g.Count()} escritura(s)"))
@@ -959,13 +959,13 @@ public static class AuditoriaTecnica
             string actual = fecha.ToString("yyyy-MM");
             // "yyyy-MM" compares correctly as text. Only months strictly earlier are kept, so this
             // month's own file is never picked.
-            var archivos = Directory.GetFiles(Carpeta, "auditoria-*.json")
+            var archivo = Directory.GetFiles(Carpeta, "auditoria-*.json")
                 .Select(f => (f, mes: Path.GetFileNameWithoutExtension(f).Replace("auditoria-", "")))
                 .Where(x => string.CompareOrdinal(x.mes, actual) < 0)
                 .OrderByDescending(x => x.mes).Select(x => x.f).FirstOrDefault();
             // Any unreadable or malformed file makes the method return null, the same as having no
             // earlier audit.
-            return archivos == null ? null : JsonSerializer.Deserialize<ResultadoAuditoria>(File.ReadAllText(archivos));
+            return archivo == null ? null : JsonSerializer.Deserialize<ResultadoAuditoria>(File.ReadAllText(archivo));
         }
         catch { return null; }
     }
@@ -1003,18 +1003,18 @@ public static class AuditoriaTecnica
         static bool Esencial(ItemAuditoria i) => !Variable(i);
         // Items are keyed by section and key. When a key repeats, for example two profiles with
         // the same name, only the first value is compared.
-        var a = antes.Items.Where(Esencial).GroupBy(i => (i.Seccion, i.Clave)).ToDictionary(g => g.Key, g => g.First().Valor);
-        var m = ahora.Items.Where(Esencial).GroupBy(i => (i.Seccion, i.Clave)).ToDictionary(g => g.Key, g => g.First().Valor);
+        var previos = antes.Items.Where(Esencial).GroupBy(i => (i.Seccion, i.Clave)).ToDictionary(g => g.Key, g => g.First().Valor);
+        var actuales = ahora.Items.Where(Esencial).GroupBy(i => (i.Seccion, i.Clave)).ToDictionary(g => g.Key, g => g.First().Valor);
 
-        foreach (var (k, v) in m)
+        foreach (var (k, v) in actuales)
         {
             // A key missing from the previous month is reported as new; a key missing from this
             // month is reported below as removed.
-            if (!a.TryGetValue(k, out var av)) cambios.Add(new CambioAuditoria(k.Seccion, k.Clave, "(no existía)", v));
-            else if (av != v) cambios.Add(new CambioAuditoria(k.Seccion, k.Clave, av, v));
+            if (!previos.TryGetValue(k, out var previo)) cambios.Add(new CambioAuditoria(k.Seccion, k.Clave, "(no existía)", v));
+            else if (previo != v) cambios.Add(new CambioAuditoria(k.Seccion, k.Clave, previo, v));
         }
-        foreach (var (k, v) in a)
-            if (!m.ContainsKey(k)) cambios.Add(new CambioAuditoria(k.Seccion, k.Clave, v, "(ya no existe)"));
+        foreach (var (k, v) in previos)
+            if (!actuales.ContainsKey(k)) cambios.Add(new CambioAuditoria(k.Seccion, k.Clave, v, "(ya no existe)"));
         return cambios;
     }
 
