@@ -211,7 +211,7 @@ public static class ServicioTema
         {
             // Verso draws a border on all four sides (Thickness 1) with rounded corners. The
             // others draw only a bottom line (0,0,0,1) with square corners.
-            var v = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["TemaGlifo"] = S("#344054"),
                 ["TemaHover"] = S("#E1E7F0"),
@@ -225,7 +225,6 @@ public static class ServicioTema
                 ["TemaCintaRadio"] = new CornerRadius(12),
                 ["TemaRadioPanel"] = new CornerRadius(12)
             };
-            return v;
         }
 
         var forma = new Dictionary<string, object>();
