@@ -904,7 +904,7 @@ public static class AuditoriaTecnica
         var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
         // The environment names are registry key names. The second value is the matching folder
         // under spool\drivers.
-        foreach (var (plataforma, folderRegistro) in new[] { ("Windows x64", "x64"), ("Windows NT x86", "W32X86"), ("Windows ARM64", "ARM64") })
+        foreach (var (plataforma, carpeta) in new[] { ("Windows x64", "x64"), ("Windows NT x86", "W32X86"), ("Windows ARM64", "ARM64") })
         {
             // Version-3 and Version-4 are the print driver models, looked up in that order. The
             // first one found wins.
@@ -914,7 +914,7 @@ public static class AuditoriaTecnica
                 if (k == null) continue;
                 string Val(string n) => k.GetValue(n)?.ToString() ?? "";
                 // Algunos drivers (EPSON) guardan la ruta relativa a la carpeta del tipo del driver: se completa.
-                var dir = Path.Combine(system, "spool", "drivers", folderRegistro, version == "Version-3" ? "3" : "4");
+                var dir = Path.Combine(system, "spool", "drivers", carpeta, version == "Version-3" ? "3" : "4");
                 // Absolute paths are kept as they are; relative ones are placed under the driver's
                 // folder for that type.
                 string Ruta(string archivo) => string.IsNullOrEmpty(archivo) ? "" : (Path.IsPathRooted(archivo) ? archivo : Path.Combine(dir, archivo));
