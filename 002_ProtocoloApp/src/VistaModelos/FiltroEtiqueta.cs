@@ -3,7 +3,7 @@ using Protocolo.Core.Utilidades;
 
 namespace Protocolo.App.VistaModelos
 {
-    /// <summary>Etiqueta del panel lateral: un clic filtra los pacientes ingresados en ella.</summary>
+    /// <summary>Etiqueta del panel lateral: un clic filtra las escrituras que la llevan.</summary>
     public sealed class FiltroEtiqueta : ObservableObject
     {
         private bool _activa;

@@ -91,7 +91,7 @@ namespace Protocolo.App.VistaModelos
         /// The countdown shows minutes:seconds of the remaining value, for example 60 as "1:00" and
         /// 59 as "0:59".
         /// </summary>
-        public string TextoAutoguardado => _autoguardando ? "Guardando…" : $"Autoguardado en {_restante / SegundosAutoguardado}:{_restante % SegundosAutoguardado:00}";
+        public string TextoAutoguardado => _autoguardando ? "Guardando…" : $"Autoguardado en {_restante / 60}:{_restante % 60:00}";
 
         /// <summary>Cuenta regresiva visible; al llegar a cero guarda el documento en silencio.</summary>
         private void IniciarAutoguardado()
