@@ -505,7 +505,7 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog(this) != true) return;
         try
         {
-            var texto = Protocolo.App.Infraestructura.Documentos.Leer(dlg.FileName);
+            var texto = Documentos.Leer(dlg.FileName);
             if (_vm.Actual == null || !string.IsNullOrWhiteSpace(_vm.Actual.Texto))
             {
                 // Si la escritura actual está vacía se reemplaza; si no, se crea una nueva.
@@ -543,7 +543,7 @@ public partial class MainWindow : Window
             FileName = $"Escritura {_vm.Actual.Numero} - {_vm.Actual.Acto}".Trim(' ', '-')
         };
         if (dlg.ShowDialog(this) != true) return;
-        Protocolo.App.Infraestructura.Documentos.Guardar(dlg.FileName, _vm.Actual.Texto);
+        Documentos.Guardar(dlg.FileName, _vm.Actual.Texto);
         _vm.Estado = "Copia guardada en " + dlg.FileName;
     }
 
@@ -1090,7 +1090,7 @@ public partial class MainWindow : Window
         try
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            Protocolo.App.Infraestructura.Servicios.Impresion.Imprimir(paginas, perfil ?? _vm.Perfil,
+            Servicios.Impresion.Imprimir(paginas, perfil ?? _vm.Perfil,
                 fuente ?? _vm.Fuente, trabajo, seleccion);
             // Only indices inside 1..Count that fall on a front count toward the fronts in the
             // statistics.
@@ -1119,18 +1119,18 @@ public partial class MainWindow : Window
         if (!await FilologoAsync(soloRevisar: false)) return;
         var esc = _vm.Actual!;
         if (_vm.Modificada) await _vm.GuardarAsync();
-        var perfiles = (await Protocolo.App.Infraestructura.Servicios.Datos.PerfilesAsync())
+        var perfiles = (await Servicios.Datos.PerfilesAsync())
                        .Where(p => p.Tipo == TipoHoja.Testimonio).ToList();
         if (perfiles.Count == 0)
         {
             // Aun sin lista guardada, se puede imprimir de una vez con el testimonio de siempre.
             var nuevo = PerfilImpresion.NuevoTestimonio(_vm.Perfil.Impresora);
-            await Protocolo.App.Infraestructura.Servicios.Datos.GuardarAsync(nuevo);
+            await Servicios.Datos.GuardarAsync(nuevo);
             perfiles.Add(nuevo);
         }
         // The notary comes from the current book, or else the first stored notary.
         var notario = _vm.LibroActual?.Notario ??
-                      (await Protocolo.App.Infraestructura.Servicios.Datos.NotariosAsync()).FirstOrDefault();
+                      (await Servicios.Datos.NotariosAsync()).FirstOrDefault();
         var dlg = new TestimonioWindow(this, esc, _vm.LibroActual, notario, perfiles, _vm.TextoCorrido);
         if (dlg.ShowDialog() != true || dlg.Perfil == null) return;
         if (!Confirmar($"Se imprimirá el {dlg.Ordinal.ToLowerInvariant()} testimonio de la escritura N.° {esc.Numero}: " +
@@ -1172,8 +1172,8 @@ public partial class MainWindow : Window
         var libro = _vm.LibroActual;
         // With no book the list is empty, so the counts are 0.
         var escrituras = libro == null ? new List<Escritura>()
-            : await Protocolo.App.Infraestructura.Servicios.Datos.EscriturasAsync(libro.Id);
-        var notario = (await Protocolo.App.Infraestructura.Servicios.Datos.NotariosAsync()).FirstOrDefault();
+            : await Servicios.Datos.EscriturasAsync(libro.Id);
+        var notario = (await Servicios.Datos.NotariosAsync()).FirstOrDefault();
         var hoy = DateTime.Now;
         var variables = new Dictionary<string, string>
         {
@@ -1226,7 +1226,7 @@ public partial class MainWindow : Window
     private async void Indice_Click(object sender, RoutedEventArgs e)
     {
         if (_vm.LibroActual == null) { Avisar("Seleccione un libro de protocolo.", MessageBoxImage.Information); return; }
-        var escrituras = await Protocolo.App.Infraestructura.Servicios.Datos.EscriturasAsync(_vm.LibroActual.Id);
+        var escrituras = await Servicios.Datos.EscriturasAsync(_vm.LibroActual.Id);
         new IndiceWindow(this, _vm.LibroActual, escrituras).ShowDialog();
     }
 
@@ -1305,7 +1305,7 @@ public partial class MainWindow : Window
         if (_vm.Actual == null) { Avisar("No hay una escritura abierta."); return; }
         try
         {
-            Protocolo.App.Infraestructura.Documentos.AbrirCorreo(
+            Documentos.AbrirCorreo(
                 $"Escritura N.° {_vm.Actual.Numero} — {_vm.Actual.Acto}", _vm.Actual.Texto);
         }
         catch (Exception ex) { Avisar("No se pudo abrir el programa de correo: " + ex.Message, MessageBoxImage.Warning); }
@@ -1358,7 +1358,7 @@ public partial class MainWindow : Window
         // accepted.
         var win = new MedidasWindow(this, perfil);
         if (win.ShowDialog() != true) return;
-        await Protocolo.App.Infraestructura.Servicios.Datos.GuardarAsync(perfil);
+        await Servicios.Datos.GuardarAsync(perfil);
         // The profiles are reloaded with the calibrated profile kept active.
         await _vm.CargarPerfilesAsync(perfil.Id);
         ActualizarBarraPerfil();
@@ -1430,7 +1430,7 @@ public partial class MainWindow : Window
             "Calibrar → Imprimir calibración. Ponga la hoja impresa sobre una hoja de protocolo a contraluz\n" +
             "y corrija X / Y en milímetros hasta que coincidan los renglones.\n\n" +
             "ATAJOS: Ctrl+N nueva · Ctrl+S guardar · Ctrl+E enviar a protocolo · Ctrl+P imprimir todo\n\n" +
-            "Base de datos: " + Protocolo.App.Infraestructura.Servicios.Datos.RutaBaseDatos,
+            "Base de datos: " + Servicios.Datos.RutaBaseDatos,
             MessageBoxImage.Information);
 
     /// <summary>Ventana de temas.</summary>
