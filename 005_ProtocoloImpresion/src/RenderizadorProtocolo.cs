@@ -151,10 +151,10 @@ public sealed class RenderizadorProtocolo
                 int cantidad = (int)Math.Floor((limite - fin) / anchoGuion);
                 if (cantidad > 0)
                 {
-                    var relleno2 = MedidorTextoWpf.Crear(new string('-', cantidad), fuente, Tinta);
+                    var guiones = MedidorTextoWpf.Crear(new string('-', cantidad), fuente, Tinta);
                     // The run is aligned to the right limit, so any fractional leftover stays as a
                     // gap after the text.
-                    dc.DrawText(relleno2, new Point(limite - relleno2.WidthIncludingTrailingWhitespace, baseY - relleno2.Baseline));
+                    dc.DrawText(guiones, new Point(limite - guiones.WidthIncludingTrailingWhitespace, baseY - guiones.Baseline));
                 }
             }
         }
@@ -167,13 +167,13 @@ public sealed class RenderizadorProtocolo
         var ft = MedidorTextoWpf.Crear(t.Texto, t.Fuente ?? fuenteBase, t.ColorHex is { } c ? Pincel(c) : Tinta);
         double x = Unidades.MmADip(t.XMm);
         // XMm is the left edge, the center or the right edge, depending on the alignment.
-        double o = t.Alineacion switch
+        double xInicio = t.Alineacion switch
         {
             AlineacionTexto.Centro => x - ft.WidthIncludingTrailingWhitespace / 2,
             AlineacionTexto.Derecha => x - ft.WidthIncludingTrailingWhitespace,
             _ => x
         };
-        dc.DrawText(ft, new Point(o, Unidades.MmADip(t.LineaBaseMm) - ft.Baseline));
+        dc.DrawText(ft, new Point(xInicio, Unidades.MmADip(t.LineaBaseMm) - ft.Baseline));
     }
 
     private static void DibujarFigura(DrawingContext dc, FiguraLibre f)
