@@ -31,12 +31,12 @@ public sealed class ExportadorPdf
         var hoja = GeometriaHoja.DesdePerfil(perfil);
         // seleccion holds 1-based page numbers while the Where index is 0-based, hence i + 1.
         // Numbers out of range are ignored, and a repeated number still yields the page once.
-        var todas = seleccion is null
+        var salida = seleccion is null
             ? paginas
             : paginas.Where((p, i) => seleccion.Contains(i + 1)).ToList();
         // An empty list or a selection that matches nothing throws instead of writing a PDF with
         // zero pages.
-        if (todas.Count == 0)
+        if (salida.Count == 0)
             throw new InvalidOperationException("No hay páginas para exportar.");
 
         // Se imprime sin guías: una hoja preimpresa no lleva líneas de impresora.
@@ -57,14 +57,14 @@ public sealed class ExportadorPdf
         int altoPx = (int)Math.Round(hoja.PapelAltoMm / 25.4 * PuntosPorPulgada);
 
         var doc = new EscritorPdf(titulo);
-        foreach (var pagina in todas)
+        foreach (var pagina in salida)
         {
             var visual = _render.Dibujar(pagina, hoja, fuente, op);
             var gris = Rasterizar(visual, anchoPx, altoPx);
             doc.AgregarPaginaImagenGris(gris, anchoPx, altoPx, anchoPt, altoPt);
         }
         doc.Guardar(ruta);
-        return todas.Count;
+        return salida.Count;
     }
 
     private static byte[] Rasterizar(System.Windows.Media.Visual visual, int anchoPx, int altoPx)
