@@ -1,6 +1,5 @@
 using System.Printing;
 using System.Windows;
-using System.Windows.Media;
 using Protocolo.Core.Dominio;
 using Protocolo.Core.Motor;
 
@@ -79,7 +78,7 @@ public sealed class ServicioImpresion
                 Relleno = perfil.Relleno,
             };
 
-            var visuales = salida.Select(p => (Visual)_render.Dibujar(p, hoja, fuente, op)).ToList();
+            var visuales = salida.Select(p => _render.Dibujar(p, hoja, fuente, op)).ToList();
             // 1 visual = 1 página física: el tamaño se declara aquí y no se escala.
             var tamPagina = new Size(Unidades.MmADip(hoja.PapelAnchoMm), Unidades.MmADip(hoja.PapelAltoMm));
 
