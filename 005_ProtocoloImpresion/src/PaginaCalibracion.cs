@@ -88,12 +88,12 @@ public static class PaginaCalibracion
         p.Figuras.Add(new FiguraLibre(TipoFigura.Rectangulo, x0, y0, x1, y1, Rojo, 0.35));
 
         // Reglas verticales sobre los bordes superior e inferior del cuadro.
-        double cerosD = x0 + (x1 - x0) * 0.62;
+        double cerosX = x0 + (x1 - x0) * 0.62;
         // Both vertical rulers share an x at 62 % of the box width. For a box from 30 to 186 mm
         // this is 126.72 mm, with the zero tick on the top edge (blue) or the bottom edge
         // (purple).
-        ReglaVertical(p, cerosD, y0, Azul, fuente);
-        ReglaVertical(p, cerosD, y1, Morado, fuente);
+        ReglaVertical(p, cerosX, y0, Azul, fuente);
+        ReglaVertical(p, cerosX, y1, Morado, fuente);
 
         // The line is three below the middle, capped at the next-to-last. With 30 lines, min(29,
         // 18) = 18. The rulers sit 3.2 mm below its baseline.
