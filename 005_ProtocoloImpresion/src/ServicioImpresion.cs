@@ -106,18 +106,25 @@ public sealed class ServicioImpresion
 
     private static PrintQueue AbrirCola(string nombre)
     {
-        // A blank name falls back to the default queue. Otherwise the full name is matched
-        // case-insensitively, and the caller disposes the returned queue. The queues that don't
-        // match are released here; the server stays with the queue it hosts.
+        // A blank name falls back to the default queue, and the caller disposes the returned
+        // queue. The server stays with the queue it hosts.
         if (string.IsNullOrWhiteSpace(nombre))
             return LocalPrintServer.GetDefaultPrintQueue();
-        var server = new LocalPrintServer();
-        var colas = server.GetPrintQueues(
+        return BuscarCola(new LocalPrintServer(), nombre)
+            ?? throw new InvalidOperationException($"No se encontró la impresora \"{nombre}\". Revise Calibrar.");
+    }
+
+    /// <summary>
+    /// The local or connected queue whose full name matches, ignoring case, or null. The queues
+    /// that don't match are released at once; the caller disposes the one returned.
+    /// </summary>
+    public static PrintQueue? BuscarCola(PrintServer servidor, string nombre)
+    {
+        using var colas = servidor.GetPrintQueues(
             new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
         var cola = colas.FirstOrDefault(q => string.Equals(q.FullName, nombre, StringComparison.OrdinalIgnoreCase));
         foreach (var otra in colas) if (otra != cola) otra.Dispose();
-        return cola
-            ?? throw new InvalidOperationException($"No se encontró la impresora \"{nombre}\". Revise Calibrar.");
+        return cola;
     }
 
     /// <summary>

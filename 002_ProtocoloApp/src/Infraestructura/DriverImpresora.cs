@@ -89,15 +89,8 @@ public static class DriverImpresora
         {
             using var srv = new System.Printing.LocalPrintServer();
             // Local and connected network queues are both searched, and the printer name is
-            // matched case-insensitively. The queues that don't match are released at once.
-            using var colas = srv.GetPrintQueues(new[]
-            {
-                System.Printing.EnumeratedPrintQueueTypes.Local,
-                System.Printing.EnumeratedPrintQueueTypes.Connections
-            });
-            using var cola = colas.FirstOrDefault(x => string.Equals(x.FullName, impresora,
-                StringComparison.OrdinalIgnoreCase));
-            foreach (var otra in colas) if (otra != cola) otra.Dispose();
+            // matched case-insensitively.
+            using var cola = Protocolo.Impresion.ServicioImpresion.BuscarCola(srv, impresora);
             return cola?.QueueDriver?.Name ?? "";
         }
         catch { return ""; }
